@@ -9,6 +9,7 @@ using System.Threading;
 
 namespace Dorranor.Trains
 {
+  [System.ServiceModel.ServiceBehavior(InstanceContextMode = System.ServiceModel.InstanceContextMode.Single)]
   public class TrainServer : ITrainServer, IDisposable
   {
 		private class Configuration
@@ -241,6 +242,11 @@ namespace Dorranor.Trains
 
 			catch (Exception rex)
 			{
+				if (rex is ObjectDisposedException)
+				{
+					return; // Close() ended this socket: re-starting here would end the one after it.
+				}
+
 				// See Send
 				Dorranor.Log.Error("TrainServer, ReceiveCallback(), Re-Starting.", rex);
 
