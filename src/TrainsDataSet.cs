@@ -111,9 +111,12 @@ namespace Dorranor.Trains
 			}
 		}
 
-		public class TrainsRow : DataRow
+		/// <summary>
+		/// The columns that trains and points share.
+		/// </summary>
+		public abstract class LayoutRow : DataRow
 		{
-			internal TrainsRow(DataRowBuilder builder) : base(builder)
+			protected LayoutRow(DataRowBuilder builder) : base(builder)
 			{
 			}
 
@@ -133,6 +136,13 @@ namespace Dorranor.Trains
 			{
 				get { return (string)this["Image"]; }
 				set { this["Image"] = value; }
+			}
+		}
+
+		public class TrainsRow : LayoutRow
+		{
+			internal TrainsRow(DataRowBuilder builder) : base(builder)
+			{
 			}
 
 			public int Speed
@@ -142,28 +152,10 @@ namespace Dorranor.Trains
 			}
 		}
 
-		public class PointsRow : DataRow
+		public class PointsRow : LayoutRow
 		{
 			internal PointsRow(DataRowBuilder builder) : base(builder)
 			{
-			}
-
-			public int Address
-			{
-				get { return (int)this["Address"]; }
-				set { this["Address"] = value; }
-			}
-
-			public string Name
-			{
-				get { return (string)this["Name"]; }
-				set { this["Name"] = value; }
-			}
-
-			public string Image
-			{
-				get { return (string)this["Image"]; }
-				set { this["Image"] = value; }
 			}
 
 			public bool Direction
