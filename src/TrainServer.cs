@@ -153,22 +153,25 @@ namespace Dorranor.Trains
 
 		void BeginReceive(StateObject state)
 		{
-			this.Socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, 0, new AsyncCallback(ReceiveCallback), state);
+			state.Socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, 0, new AsyncCallback(ReceiveCallback), state);
 		}
 
 		public void Close()
 		{
-			if (this.Socket != null)
+			lock (this)
 			{
-				Dorranor.Log.Info("TrainServer, Closing Socket.");
-				this.Socket.Close();
-				this.Socket.Dispose();
-				this.Socket = null;
-				Dorranor.Log.Info("TrainServer, Closed Socket.");
-			}
-			else
-			{
-				Dorranor.Log.Info("TrainServer, Closing socket NULL.");
+				if (this.Socket != null)
+				{
+					Dorranor.Log.Info("TrainServer, Closing Socket.");
+					this.Socket.Close();
+					this.Socket.Dispose();
+					this.Socket = null;
+					Dorranor.Log.Info("TrainServer, Closed Socket.");
+				}
+				else
+				{
+					Dorranor.Log.Info("TrainServer, Closing socket NULL.");
+				}
 			}
 		}
 
@@ -201,13 +204,16 @@ namespace Dorranor.Trains
 				// Got to re-connect, just close and reopen
 				Dorranor.Log.Error("TrainServer, Send(), Re-Starting.", rex);
 
-				this.Close();
-				this.Connect();
+				lock (this)
+				{
+					this.Close();
+					this.Connect();
+				}
 			}
 
-			if(atsEventLogWrittenTooManyTimes)
+			if(atsEventLogWrittenTooManyTimes && this.Socket != null)
 			{
-				// While we're in Limbo, resend data that should be working.
+				// While we're in Limbo, resend data that should be working (Test mode has no socket).
 				Dorranor.Log.Warning("TrainServer, Send(), Re-Sending Data.");
 				this.Socket.Send(data);
 				Dorranor.Log.Info("TrainServer, Send(), Re-Sent Data.");
@@ -242,16 +248,27 @@ namespace Dorranor.Trains
 
 			catch (Exception rex)
 			{
-				if (rex is ObjectDisposedException)
+				lock (this)
 				{
-					return; // Close() ended this socket: re-starting here would end the one after it.
+					if (((StateObject)ar.AsyncState).Socket != this.Socket)
+					{
+						return; // Close() or Send() ended this socket: re-starting here would end the one after it.
+					}
+
+					// See Send
+					Dorranor.Log.Error("TrainServer, ReceiveCallback(), Re-Starting.", rex);
+
+					this.Close();
+					try
+					{
+						this.Connect();
+					}
+					catch (Exception cex)
+					{
+						// Nothing above this callback catches: the next command re-connects, or fails.
+						Dorranor.Log.Error("TrainServer, ReceiveCallback(), Re-Connect failed.", cex);
+					}
 				}
-
-				// See Send
-				Dorranor.Log.Error("TrainServer, ReceiveCallback(), Re-Starting.", rex);
-
-				this.Close();
-				this.Connect();
 			}
 		}
 

@@ -137,6 +137,13 @@ namespace Dorranor.Trains.Tests
 				Assert.Equal(new[] { "3 100", "7 -100" }, Rows(server.Query(false).Trains, "Address", "Speed"));
 				Assert.Equal("Train Row not found:\t9", Assert.Throws<ApplicationException>(() => server.Speed(9, 10)).Message);
 			}
+
+			// Test mode: no X line, no interface.
+			using (TrainServer server = this.Start("T3\tGoods\tgoods.png\n"))
+			{
+				server.Speed(3, 50);
+				Assert.Equal(new[] { "3 50" }, Rows(server.Query(false).Trains, "Address", "Speed"));
+			}
 		}
 
 		[Fact]
