@@ -189,7 +189,7 @@ namespace Dorranor.Trains
 
 		void Send(byte[] data)
 		{
-			bool atsEventLogWrittenTooManyTimes = true;
+			bool sendFailed = true;
 			try
 			{
 				if (this.Socket == null)
@@ -197,7 +197,7 @@ namespace Dorranor.Trains
 					throw new ApplicationException("Socket is NULL.");
 				}
 				this.Socket.Send(data);
-				atsEventLogWrittenTooManyTimes = false;
+				sendFailed = false;
 			}
 			catch (Exception rex)
 			{
@@ -211,7 +211,7 @@ namespace Dorranor.Trains
 				}
 			}
 
-			if(atsEventLogWrittenTooManyTimes && this.Socket != null)
+			if(sendFailed && this.Socket != null)
 			{
 				// While we're in Limbo, resend data that should be working (Test mode has no socket).
 				Dorranor.Log.Warning("TrainServer, Send(), Re-Sending Data.");
@@ -228,11 +228,11 @@ namespace Dorranor.Trains
 				StateObject state = (StateObject)ar.AsyncState;
 				Socket socket = state.Socket;
 
-				int bytesReceieved = socket.EndReceive(ar);
+				int bytesReceived = socket.EndReceive(ar);
 
-				if (bytesReceieved > 0)
+				if (bytesReceived > 0)
 				{
-					byte[] received = new byte[bytesReceieved];
+					byte[] received = new byte[bytesReceived];
 					Array.Copy(state.Buffer, received, received.Length);
 
 					this.Log("ReceiveCallback", received, "");
