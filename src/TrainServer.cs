@@ -226,9 +226,8 @@ namespace Dorranor.Trains
 			try
 			{
 				StateObject state = (StateObject)ar.AsyncState;
-				Socket socket = state.Socket;
 
-				int bytesReceived = socket.EndReceive(ar);
+				int bytesReceived = state.Socket.EndReceive(ar);
 
 				if (bytesReceived > 0)
 				{
@@ -430,7 +429,7 @@ namespace Dorranor.Trains
 				speed = 100;
 			}
 
-			int speedValue = (int)Math.Round(0.31M * (decimal)Math.Abs(speed), 0);
+			int speedValue = (int)Math.Round(0.31M * Math.Abs(speed), 0);
 
 			if (speed < 0)
 			{
@@ -478,10 +477,7 @@ namespace Dorranor.Trains
 			byte sum = 0;
 			for (int i = 0; i < buffer.Length - 1; i++)
 			{
-				checked
-				{
-					sum ^= buffer[i];
-				}
+				sum ^= buffer[i];
 			}
 
 			buffer[buffer.Length - 1] = sum;
@@ -490,13 +486,10 @@ namespace Dorranor.Trains
 		byte CheckSum(byte[] header, byte[] body)
 		{
 			byte sum = 0;
-			checked
+			sum ^= header[0];
+			foreach (byte b in body)
 			{
-				sum ^= header[0];
-				foreach (byte b in body)
-				{
-					sum ^= b;
-				}
+				sum ^= b;
 			}
 			return sum;
 		}
